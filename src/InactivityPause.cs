@@ -490,22 +490,22 @@ namespace TimeControl
         static bool IsPeerActive(ZNetPeer peer, double timeoutSeconds, bool updateSample)
         {
             if (peer == null) return true;
-            ActivitySignal mode = TimeControlConfig.ActivitySignalMode != null ? (ActivitySignal)TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Movement;
+            ActivitySignal mode = TimeControlConfig.ActivitySignalMode != null ? (ActivitySignal)TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions;
 
             // updateSample=false lets diagnostic logging read activity without moving the position
             // baselines.
             if (updateSample) UpdateMovement(peer);
 
-            if (mode == ActivitySignal.Movement || mode == ActivitySignal.Both)
+            if (mode == ActivitySignal.Actions || mode == ActivitySignal.Both)
             {
                 if (MovedDeliberately(peer, timeoutSeconds)) return true;
                 double acted = SecondsSinceAction(peer.m_uid);
                 if (acted >= 0.0 && acted < timeoutSeconds) return true;
                 double craft;
                 if (TryGetReportedCraft(peer, out craft) && craft < timeoutSeconds) return true;
-                // Movement mode never reads input. Both falls through to it, and any other mode
+                // Actions mode never reads input. Both falls through to it, and any other mode
                 // uses input alone.
-                if (mode == ActivitySignal.Movement) return false;
+                if (mode == ActivitySignal.Actions) return false;
             }
 
             double input;
