@@ -8,34 +8,6 @@ public class NetworkSyncTests : PluginTest
 {
     private const string AdminId = "76561190000000001";
 
-    /// <summary>The test plays a client with this id that joins this server, presenting version (none if null).</summary>
-    private static ZNetPeer Join(string id, long uid, string version, out ZRpc client, List<float> dayLengths = null, List<int> errors = null)
-    {
-        ZNetPeer peer = Peer(id, out client);
-        client.Register<float>("TimeControl_DayLength", (_, m) => dayLengths?.Add(m));
-        client.Register<int>("Error", (_, e) => errors?.Add(e));
-        ZNet.instance.Connect(peer);
-        if (version != null) client.Invoke("TimeControl_Version", version);
-        client.Invoke("PeerInfo", uid, "player" + uid);
-        return peer;
-    }
-
-    /// <summary>The test plays the server that this client connects to.</summary>
-    private static ZRpc ConnectToServer(string version, float? dayLength, bool admin, List<float> proposals = null)
-    {
-        ZNetPeer peer = Peer("server", out ZRpc server);
-        string clientVersion = null;
-        server.Register<string>("TimeControl_Version", (_, v) => clientVersion = v);
-        server.Register<float>("TimeControl_AdminDayLength", (_, m) => proposals?.Add(m));
-        ZNet.instance.Connect(peer);
-        Assert.Equal("1.3.0", clientVersion);
-        if (version != null) server.Invoke("TimeControl_Version", version);
-        if (dayLength != null) server.Invoke("TimeControl_DayLength", dayLength.Value);
-        server.Invoke("TimeControl_Admin", admin);
-        server.Invoke("PeerInfo", 1L, "server");
-        return server;
-    }
-
     [Fact]
     public void TheServerAdmitsAClientOfItsVersionAndKeepsItOnTheServersDay()
     {
@@ -168,10 +140,10 @@ public class NetworkSyncTests : PluginTest
         Join(AdminId, 15, "1.3.0", out ZRpc admin);
         player.Invoke("TimeControl_AdminDayLength", 2f);
         unvalidatedAdmin.Invoke("TimeControl_AdminDayLength", 2f);
-        Assert.Equal(2, Log.Split("Rejected a day-length change from a non-admin peer.").Length - 1);
+        Assert.Equal(2, Logged("Rejected a day-length change from a non-admin peer."));
         admin.Invoke("TimeControl_AdminDayLength", float.NaN);
         admin.Invoke("TimeControl_AdminDayLength", float.PositiveInfinity);
-        Assert.Equal(2, Log.Split("Rejected a non-finite day-length proposal.").Length - 1);
+        Assert.Equal(2, Logged("Rejected a non-finite day-length proposal."));
         Assert.Equal(4f, TimeControlConfig.DayLengthMultiplier.Value);
     }
 }

@@ -77,6 +77,9 @@ public abstract class PluginTest : IDisposable
     /// <summary>What the plug-in logged during this test.</summary>
     protected string Log => _log.ToString();
 
+    /// <summary>How many times the plug-in logged the text during this test.</summary>
+    protected int Logged(string text) => Log.Split(text).Length - 1;
+
     /// <summary>The game's part: a world on this machine as server or client, with the host's own player if asked.</summary>
     protected ZNet Start(bool server, bool player = false, params string[] admins)
     {
@@ -97,6 +100,34 @@ public abstract class PluginTest : IDisposable
         remote = new ZRpc();
         ZRpc.Pair(peer.m_rpc, remote);
         return peer;
+    }
+
+    /// <summary>The test plays a client with this id that joins this server, presenting version (none if null).</summary>
+    protected static ZNetPeer Join(string id, long uid, string version, out ZRpc client, List<float> dayLengths = null, List<int> errors = null)
+    {
+        ZNetPeer peer = Peer(id, out client);
+        client.Register<float>("TimeControl_DayLength", (_, m) => dayLengths?.Add(m));
+        client.Register<int>("Error", (_, e) => errors?.Add(e));
+        ZNet.instance.Connect(peer);
+        if (version != null) client.Invoke("TimeControl_Version", version);
+        client.Invoke("PeerInfo", uid, "player" + uid);
+        return peer;
+    }
+
+    /// <summary>The test plays the server that this client connects to.</summary>
+    protected static ZRpc ConnectToServer(string version, float? dayLength, bool admin, List<float> proposals = null)
+    {
+        ZNetPeer peer = Peer("server", out ZRpc server);
+        string clientVersion = null;
+        server.Register<string>("TimeControl_Version", (_, v) => clientVersion = v);
+        server.Register<float>("TimeControl_AdminDayLength", (_, m) => proposals?.Add(m));
+        ZNet.instance.Connect(peer);
+        Assert.Equal("1.3.0", clientVersion);
+        if (version != null) server.Invoke("TimeControl_Version", version);
+        if (dayLength != null) server.Invoke("TimeControl_DayLength", dayLength.Value);
+        server.Invoke("TimeControl_Admin", admin);
+        server.Invoke("PeerInfo", 1L, "server");
+        return server;
     }
 
     /// <summary>Frames of dt seconds each, for the given real seconds.</summary>
