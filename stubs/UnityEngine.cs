@@ -108,8 +108,6 @@ namespace UnityEngine
         public static Color cyan => new Color(0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.92f, 0.016f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:0.###}, {1:0.###}, {2:0.###}, {3:0.###})", r, g, b, a);
     }
 
     public static class ColorUtility
@@ -141,11 +139,10 @@ namespace UnityEngine
     public class Font : Object
     {
         public readonly string name;
-        public readonly int size;
 
-        private Font(string name, int size) { this.name = name; this.size = size; }
+        private Font(string name) { this.name = name; }
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname, size);
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
     }
 
     public class GUIStyleState
