@@ -40,7 +40,6 @@ namespace BepInEx.Configuration
             {
                 entry.SetSilently(value);
             }
-            _entries.RemoveAll(e => e.Section == section && e.Key == key);
             _entries.Add(entry);
             Save();
             return entry;

@@ -9,11 +9,8 @@ namespace UnityEngine
 {
     public class Object
     {
-        /// <summary>The engine frees the native object; here a component also leaves its GameObject.</summary>
-        public static void Destroy(Object obj)
-        {
-            if (obj is Component c) c.gameObject.Components.Remove(c);
-        }
+        /// <summary>The engine frees the object's native side; nothing here has one.</summary>
+        public static void Destroy(Object obj) { }
     }
 
     public class Component : Object
@@ -35,7 +32,7 @@ namespace UnityEngine
     {
         public readonly string name;
         public readonly Transform transform = new Transform();
-        internal readonly List<Component> Components = new List<Component>();
+        private readonly List<Component> Components = new List<Component>();
 
         public GameObject(string name) { this.name = name; }
 
