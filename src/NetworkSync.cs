@@ -33,7 +33,7 @@ namespace TimeControl
         /// </summary>
         public static bool IsAdmin { get; private set; }
 
-        // Set once the server answered the version handshake; checked when
+        // Set once the server answered the version handshake with ours; checked when
         // RPC_PeerInfo arrives on the client.
         private static bool _serverSentVersion;
         /// <summary>
@@ -86,10 +86,10 @@ namespace TimeControl
         {
             try
             {
-                // Any reply counts, matching or not. The peer-info gate on the client checks only
-                // this flag.
-                _serverSentVersion = true;
-                if (!string.Equals(serverVersion, "1.3.0", StringComparison.Ordinal))
+                // Only a matching reply counts. The peer-info gate on the client checks only this
+                // flag, so a server of another version is left there.
+                _serverSentVersion = string.Equals(serverVersion, "1.3.0", StringComparison.Ordinal);
+                if (!_serverSentVersion)
                 {
                     TimeControlConfig.Log?.LogWarning(
                         $"[TimeControl] Server version '{serverVersion}' != client '1.3.0'. Disconnecting (incompatible version).");
@@ -210,14 +210,14 @@ namespace TimeControl
                         if (!NetworkSync._serverSentVersion)
                         {
                             // Client has TimeControl installed but the server didn't
-                            // reply with a version. Either the server doesn't have
-                            // TimeControl at all, or the OnNewConnection-registered
+                            // reply with a matching version. Either the server doesn't have
+                            // TimeControl at all, runs another version, or the OnNewConnection-registered
                             // version handshake was blocked. Either way: disconnect
                             // with ErrorVersion rather than waiting for the player
                             // to discover mid-session that the server's clock rate
                             // is desynced.
                             TimeControlConfig.Log?.LogWarning(
-                                "[TimeControl] Server is not running TimeControl. Disconnecting (incompatible version).");
+                                "[TimeControl] Server is not running TimeControl 1.3.0. Disconnecting (incompatible version).");
                             // The status is already ErrorVersion by the time Logout runs.
                             if (ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.ErrorVersion)
                             {

@@ -81,13 +81,16 @@ public class NetworkSyncTests : PluginTest
     }
 
     [Fact]
-    public void AClientLeavesAServerThatNeverSentAVersion()
+    public void AClientLeavesAServerThatSentNoVersionOrAnother()
     {
-        Start(server: false);
-        ConnectToServer(version: null, dayLength: null, admin: false);
-        Assert.Equal(ZNet.ConnectionStatus.ErrorVersion, ZNet.GetConnectionStatus());
-        Assert.Empty(ZNet.instance.GetConnectedPeers());
-        Assert.Contains("Server is not running TimeControl.", Log);
+        foreach (string version in new[] { null, "1.2.0" })
+        {
+            Start(server: false);
+            ConnectToServer(version, dayLength: null, admin: false);
+            Assert.Equal(ZNet.ConnectionStatus.ErrorVersion, ZNet.GetConnectionStatus());
+            Assert.Empty(ZNet.instance.GetConnectedPeers());
+        }
+        Assert.Equal(2, Logged("Server is not running TimeControl 1.3.0."));
     }
 
     [Fact]
