@@ -621,13 +621,15 @@ namespace TimeControl
         static string DescribeWhyActive(ZNetPeer peer, double timeout)
         {
             string name = PeerName(peer);
-            if (MovedDeliberately(peer, timeout))
+            // Input mode counts device input alone, so no action is given as the reason there.
+            bool actions = (TimeControlConfig.ActivitySignalMode != null ? TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions) != ActivitySignal.Input;
+            if (actions && MovedDeliberately(peer, timeout))
             {
                 double moved = SecondsSinceMove(peer.m_uid);
                 return moved >= 0.0 ? string.Format("{0} moved {1:0}s ago", name, moved) : name + " not sampled yet";
             }
             double acted = SecondsSinceAction(peer.m_uid);
-            if (acted >= 0.0 && acted < timeout)
+            if (actions && acted >= 0.0 && acted < timeout)
             {
                 string rpc;
                 return _lastActionName.TryGetValue(peer.m_uid, out rpc)
@@ -635,7 +637,7 @@ namespace TimeControl
                     : string.Format("{0} acted {1:0}s ago", name, acted);
             }
             double craft;
-            if (TryGetReportedCraft(peer, out craft) && craft < timeout)
+            if (actions && TryGetReportedCraft(peer, out craft) && craft < timeout)
                 return string.Format("{0} crafted {1:0}s ago", name, craft);
             double input;
             if (!TryGetReportedIdle(peer, out input))

@@ -67,6 +67,7 @@ public class InactivityPauseTests : PluginTest
         Assert.False(Runs());
         Report(client, "tc_craft", "0");
         Assert.True(Runs());
+        Assert.Contains("resumed - player21 sent no activity report, so counts as active.", Log);
 
         TimeControlConfig.ActivitySignalMode.Value = ActivitySignal.Both;
         Report(client, "tc_idle", "400");
