@@ -61,8 +61,8 @@ namespace TimeControl
 
         private static bool Enabled
         {
-            // DeferToProgression switches the whole feature off, even when InactivityPause is on.
-            get { return !TimeControlConfig.DeferToProgression && TimeControlConfig.InactivityPause != null && TimeControlConfig.InactivityPause.Value; }
+            // DeferToTalnoNex switches the whole feature off, even when InactivityPause is on.
+            get { return !TimeControlConfig.DeferToTalnoNex && TimeControlConfig.InactivityPause != null && TimeControlConfig.InactivityPause.Value; }
         }
 
         private static void EnsureHashes()
@@ -185,7 +185,7 @@ namespace TimeControl
             {
                 try
                 {
-                    if (TimeControlConfig.DeferToProgression || __instance == null || __instance.m_serverSyncedPlayerData == null) return;
+                    if (TimeControlConfig.DeferToTalnoNex || __instance == null || __instance.m_serverSyncedPlayerData == null) return;
                     // Intent is sent only once the SetControls hook has fired on this machine.
                     // Without the key, the server accepts raw movement on its own.
                     if (_intentHookAlive)
@@ -245,7 +245,7 @@ namespace TimeControl
                     // This is set before any filtering, so a call for any player proves the hook
                     // is patched and intent reports mean something.
                     _intentHookAlive = true;
-                    if (TimeControlConfig.DeferToProgression || __instance == null || __instance != Player.m_localPlayer) return;
+                    if (TimeControlConfig.DeferToTalnoNex || __instance == null || __instance != Player.m_localPlayer) return;
                     // A sqrMagnitude above 0.0001 means a move direction longer than 0.01. Autorun
                     // counts even with no direction.
                     if (autoRun || movedir.sqrMagnitude > 0.0001f) _lastIntentAt = Time.unscaledTime;
@@ -263,7 +263,7 @@ namespace TimeControl
                 {
                     // Only the local player's crafting is recorded. The server learns of a
                     // client's crafting through its reported key.
-                    if (TimeControlConfig.DeferToProgression || player == null || player != Player.m_localPlayer) return;
+                    if (TimeControlConfig.DeferToTalnoNex || player == null || player != Player.m_localPlayer) return;
                     _lastCraftAt = Time.unscaledTime;
                 }
                 catch (Exception) { }

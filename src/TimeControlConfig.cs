@@ -47,7 +47,7 @@ public static class TimeControlConfig
     /// <summary>
     /// True when TalnoNex is installed, which owns the idle pause.
     /// </summary>
-    public static bool DeferToProgression;
+    public static bool DeferToTalnoNex;
 
     /// <summary>
     /// Doubles as the AcceptableValueList for Font. "Default" must stay spelled exactly as

@@ -29,8 +29,8 @@ public class TimeControlPlugin : BaseUnityPlugin
         TimeControlConfig.Bind(Config);
 
         // TalnoNex provides the same idle pause, so it takes over when present.
-        TimeControlConfig.DeferToProgression = Chainloader.PluginInfos.ContainsKey(TalnoNexGuid);
-        if (TimeControlConfig.DeferToProgression)
+        TimeControlConfig.DeferToTalnoNex = Chainloader.PluginInfos.ContainsKey(TalnoNexGuid);
+        if (TimeControlConfig.DeferToTalnoNex)
         {
             Logger.LogInfo("[TimeControl] TalnoNex is loaded; it owns the idle clock pause, so TimeControl's InactivityPause is inactive.");
         }

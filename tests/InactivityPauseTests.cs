@@ -164,7 +164,7 @@ public class InactivityPauseTests : PluginTest
     }
 
     [Fact]
-    public void WithTheProgressionModLoadedThePauseStaysOff()
+    public void WithTalnoNexLoadedThePauseStaysOff()
     {
         try
         {
