@@ -358,7 +358,7 @@ namespace TimeControl
                 {
                     // Key 0 holds the host's own movement sample, so skipping uid 0 here means a
                     // disconnect never removes it.
-                    if (peer != null && peer.m_uid != 0L)
+                    if (peer != null && peer.m_uid != HostPosKey)
                     {
                         _lastPos.Remove(peer.m_uid);
                         _lastMoveAt.Remove(peer.m_uid);

@@ -61,7 +61,7 @@ namespace TimeControl
             {
                 // The match is exact and ordinal, and a null version never matches. Any peer left
                 // out of _validatedPeers is turned away by RpcPeerInfoPatch.
-                if (string.Equals(clientVersion, "1.3.0", StringComparison.Ordinal))
+                if (string.Equals(clientVersion, TimeControlPlugin.PluginVersion, StringComparison.Ordinal))
                 {
                     // Keyed on the ZRpc instance, so a repeated handshake from the same peer
                     // changes nothing.
@@ -72,7 +72,7 @@ namespace TimeControl
                 else
                 {
                     TimeControlConfig.Log?.LogWarning(
-                        $"[TimeControl] Client version '{clientVersion}' != server '1.3.0'. Will be disconnected at peer-info handshake.");
+                        $"[TimeControl] Client version '{clientVersion}' != server '{TimeControlPlugin.PluginVersion}'. Will be disconnected at peer-info handshake.");
                 }
             }
             catch (Exception e)
@@ -88,11 +88,11 @@ namespace TimeControl
             {
                 // Only a matching reply counts. The peer-info gate on the client checks only this
                 // flag, so a server of another version is left there.
-                _serverSentVersion = string.Equals(serverVersion, "1.3.0", StringComparison.Ordinal);
+                _serverSentVersion = string.Equals(serverVersion, TimeControlPlugin.PluginVersion, StringComparison.Ordinal);
                 if (!_serverSentVersion)
                 {
                     TimeControlConfig.Log?.LogWarning(
-                        $"[TimeControl] Server version '{serverVersion}' != client '1.3.0'. Disconnecting (incompatible version).");
+                        $"[TimeControl] Server version '{serverVersion}' != client '{TimeControlPlugin.PluginVersion}'. Disconnecting (incompatible version).");
                 }
                 else
                 {
@@ -146,7 +146,7 @@ namespace TimeControl
                             new Action<ZRpc, float>(OnServerReceiveAdminDayLength));
                         // Each side sends its version unprompted. Neither side waits for the
                         // other's message before sending.
-                        peer.m_rpc.Invoke(RpcVersion, "1.3.0");
+                        peer.m_rpc.Invoke(RpcVersion, TimeControlPlugin.PluginVersion);
                     }
                     else
                     {
@@ -162,7 +162,7 @@ namespace TimeControl
                         // Kept so later admin proposals from OnLocalMultiplierChanged have a route
                         // to the server.
                         _serverRpc = peer.m_rpc;
-                        peer.m_rpc.Invoke(RpcVersion, "1.3.0");
+                        peer.m_rpc.Invoke(RpcVersion, TimeControlPlugin.PluginVersion);
                     }
                 }
                 catch (Exception e)
@@ -196,7 +196,7 @@ namespace TimeControl
                             // No matched version handshake arrived (non-TimeControl client or mismatch).
                             TimeControlConfig.Log?.LogWarning(
                                 "[TimeControl] Disconnecting client without a matching TimeControl version.");
-                            rpc.Invoke("Error", 3); // ConnectionStatus.ErrorVersion
+                            rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
                             return false;
                         }
                         // Only validated peers get here. They receive the multiplier and admin
@@ -217,7 +217,7 @@ namespace TimeControl
                             // to discover mid-session that the server's clock rate
                             // is desynced.
                             TimeControlConfig.Log?.LogWarning(
-                                "[TimeControl] Server is not running TimeControl 1.3.0. Disconnecting (incompatible version).");
+                                $"[TimeControl] Server is not running TimeControl {TimeControlPlugin.PluginVersion}. Disconnecting (incompatible version).");
                             // The status is already ErrorVersion by the time Logout runs.
                             if (ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.ErrorVersion)
                             {
@@ -365,7 +365,7 @@ namespace TimeControl
                     return;
                 }
                 // For example, 250 becomes 100, 0.05 becomes 0.1, and 2.5 is kept.
-                float clamped = Mathf.Clamp(proposed, 0.1f, 100f);
+                float clamped = Mathf.Clamp(proposed, TimeControlConfig.MinMultiplier, TimeControlConfig.MaxMultiplier);
                 TimeControlConfig.Log?.LogInfo(
                     string.Format(
                         "[TimeControl] Admin set day-length multiplier to {0:0.###}.",
