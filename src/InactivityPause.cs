@@ -300,7 +300,7 @@ namespace TimeControl
                     if (!_loggedFrozen)
                     {
                         _loggedFrozen = true;
-                        TimeControlConfig.Log?.LogInfo("[TimeControl] world clock paused - every player has been idle for over " + string.Format("{0} minute(s). Activity: {1}", (object)TimeControlConfig.IdleTimeoutMinutes.Value, (object)DescribePeers()));
+                        TimeControlConfig.Log?.LogInfo("[TimeControl] world clock paused - every player has been idle for over " + string.Format("{0} minute(s). Activity: {1}", TimeControlConfig.IdleTimeoutMinutes.Value, DescribePeers()));
                     }
                     return false;
                 }
@@ -490,7 +490,7 @@ namespace TimeControl
         static bool IsPeerActive(ZNetPeer peer, double timeoutSeconds, bool updateSample)
         {
             if (peer == null) return true;
-            ActivitySignal mode = TimeControlConfig.ActivitySignalMode != null ? (ActivitySignal)TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions;
+            ActivitySignal mode = TimeControlConfig.ActivitySignalMode != null ? TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions;
 
             // updateSample=false lets diagnostic logging read activity without moving the position
             // baselines.
