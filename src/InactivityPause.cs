@@ -490,7 +490,7 @@ namespace TimeControl
         static bool IsPeerActive(ZNetPeer peer, double timeoutSeconds, bool updateSample)
         {
             if (peer == null) return true;
-            ActivitySignal mode = TimeControlConfig.ActivitySignalMode != null ? TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions;
+            ActivitySignal mode = SignalMode();
 
             // updateSample=false lets diagnostic logging read activity without moving the position
             // baselines.
@@ -622,7 +622,7 @@ namespace TimeControl
         {
             string name = PeerName(peer);
             // Input mode counts device input alone, so no action is given as the reason there.
-            bool actions = (TimeControlConfig.ActivitySignalMode != null ? TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions) != ActivitySignal.Input;
+            bool actions = SignalMode() != ActivitySignal.Input;
             if (actions && MovedDeliberately(peer, timeout))
             {
                 double moved = SecondsSinceMove(peer.m_uid);
@@ -645,6 +645,11 @@ namespace TimeControl
             // This is reached only after IsPeerActive returned true, so the input age shown is
             // under the timeout.
             return string.Format("{0} had device input {1:0}s ago (ActivitySignal includes Input)", name, input);
+        }
+
+        static ActivitySignal SignalMode()
+        {
+            return TimeControlConfig.ActivitySignalMode != null ? TimeControlConfig.ActivitySignalMode.Value : ActivitySignal.Actions;
         }
 
         static double TimeoutSeconds()
